@@ -94,11 +94,11 @@ namespace SELREFEN.Workmaster
                 if (truck.MixerOn == p.On && (!p.On || truck.MixerMode == p.Mode))
                     Changed(truck, truck.MixerOn, truck.MixerMode);
                 else
-                    WorkmasterController.SetMixer(truck, p.On, (WorkmasterController.MixerMode)p.Mode,
+                    WorkmasterController.SetMixer(truck, p.On, p.Mode,
                         "player " + senderId);
             }
             else if (!server && p.Op == NetPackageSelrefenWorkmasterMixer.OpState)
-                WorkmasterController.ApplyMixerState(truck, p.On, (WorkmasterController.MixerMode)p.Mode);
+                WorkmasterController.ApplyMixerState(truck, p.On, p.Mode);
         }
     }
 }

@@ -1,0 +1,43 @@
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using SELREFEN.Workmaster;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The host's start, once a process: Harmony patches stay applied and the mod keeps static state.
+internal static class Game
+{
+    internal static readonly string ModFolder = Host.FindModFolder();
+
+    internal static Host Start(string truckClass = Host.TruckClass)
+    {
+        Host.Boot(ModFolder, new[] { Path.Combine(ModFolder, "example", "AddOnLivery") });
+        return new Host(TextWriter.Null, truckClass);
+    }
+
+    internal static bool Logged(string text) => UnityEngine.Debug.History.Any(l => l.Contains(text));
+}
+
+public class LoadTests
+{
+    [Fact]
+    public void InitModPatchesEveryClassCreatesOneControllerAndRegistersTheSpawnedTruck()
+    {
+        using Host host = Game.Start();
+        int patchClasses = typeof(ModApi).Assembly.GetTypes().Count(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0);
+        Assert.Equal(11, patchClasses);
+        Assert.Equal(patchClasses, Harmony.GetAllPatchedMethods().Count());
+        Assert.False(Game.Logged("Feature off on this game build"));
+        Assert.True(Game.Logged("runtime loaded on V 2.4 (b7)"));
+
+        WorkmasterController.EnsureCreated();
+        Assert.Single(Object.FindObjectsOfType<WorkmasterController>());
+
+        host.Act("seat");
+        Assert.Same(host.Truck, WorkmasterController.LocallyDrivenWorkmaster());
+        Assert.True(Game.Logged("Entity " + host.Truck.entityId + " handling: steer side 1.80"));
+    }
+}
