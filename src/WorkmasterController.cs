@@ -136,6 +136,7 @@ namespace SELREFEN.Workmaster
             internal float Angle;
             internal bool Missing;
             internal bool LastOn;
+            internal float DownRate;
         }
 
         // ------------------------------------------------------------------
@@ -531,11 +532,13 @@ namespace SELREFEN.Workmaster
                 {
                     drum.LastOn = truck.MixerOn;
                     drum.TargetRpm = truck.MixerOn ? DefaultOr(truck, PropMixerRpm, DefaultMixerRpm) : 0f;
+                    // The rpm at the stop sets one steady rate, so the drum stops in SpinDownSeconds.
+                    drum.DownRate = Mathf.Max(drum.Rpm, 1f) / SpinDownSeconds;
                 }
                 float dt = Time.deltaTime;
                 float rate = drum.TargetRpm > drum.Rpm
                     ? Mathf.Max(drum.TargetRpm, 1f) / SpinUpSeconds
-                    : Mathf.Max(drum.Rpm, 1f) / SpinDownSeconds;
+                    : drum.DownRate;
                 drum.Rpm = Mathf.MoveTowards(drum.Rpm, drum.TargetRpm, rate * dt);
                 if (drum.Rpm <= 0f)
                 {
