@@ -154,13 +154,7 @@ public class DrumTests
     [InlineData("-3", "x1)")]
     public void SpeedIsHeldBetweenATenthAndTwenty(string speed, string shown)
     {
-        string truckClass = "vehicleSpeed" + speed;
-        Game.Start().Dispose();
-        EntityClass.Add(truckClass, typeof(SELREFEN.Workmaster.EntitySELREFENWorkmaster));
-        DynamicProperties props = new DynamicProperties();
-        foreach (var pair in Vehicle.PropertiesByName[Host.TruckClass].Values) props.Values[pair.Key] = pair.Value;
-        props.Values["selrefenMixerSpeed"] = speed;
-        Vehicle.PropertiesByName[truckClass] = props;
+        string truckClass = Game.Class("vehicleSpeed" + speed, ("selrefenMixerSpeed", speed));
         using Host host = Game.Start(truckClass);
         Assert.Contains(Debug.History, l => l.StartsWith("[SELREFEN Workmaster] Concrete drum on " + truckClass) && l.Contains(shown));
     }

@@ -18,6 +18,18 @@ internal static class Game
         return new Host(TextWriter.Null, truckClass);
     }
 
+    // Another truck class: the truck's own vehicle properties with some changed.
+    internal static string Class(string name, params (string key, string value)[] changes)
+    {
+        Start().Dispose();
+        EntityClass.Add(name, typeof(EntitySELREFENWorkmaster));
+        DynamicProperties props = new DynamicProperties();
+        foreach (var pair in Vehicle.PropertiesByName[Host.TruckClass].Values) props.Values[pair.Key] = pair.Value;
+        foreach (var (key, value) in changes) props.Values[key] = value;
+        Vehicle.PropertiesByName[name] = props;
+        return name;
+    }
+
     internal static bool Logged(string text) => UnityEngine.Debug.History.Any(l => l.Contains(text));
 }
 
