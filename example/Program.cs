@@ -125,7 +125,7 @@ public sealed class Host : IDisposable
     private static GameObject BuildModel()
     {
         Transform model = new GameObject("Model").transform;
-        Part(model, "Body", 0f, 1.5f, 0f, Mat("BW_WM_Paint", "WM_Body", 0.4f), Mat("BW_WM_Chassis", "WM_Chassis"), Mat("BW_WM_Lamp", "WM_Lamp"));
+        Part(model, "Body", 0f, 1.5f, 0f, Mat("BW_WM_Paint", "WM_Body", 0.4f), Mat("BW_WM_Chassis", "WM_Chassis", 0.3f), Mat("BW_WM_Lamp", "WM_Lamp"));
         Part(model, "Lamps", 0f, 1f, 0f, Mat("BW_WM_Lamp_Red"), Mat("BW_WM_LampWhite"), Mat("BW_WM_LampReverse"), Mat("BW_WM_Amber"));
         Transform dash = Part(model, "Dash", -0.45f, 1.6f, 2.2f, Mat("BW_WM_IntGauge"));
         foreach (string needle in new[] { "speedo", "tach", "fuel", "air", "oil", "temp", "volts", "turbo" })
