@@ -167,6 +167,13 @@ public class TruckRuntimeTests
         Assert.Equal(6, host.Truck.vehicleRB.solverIterations);
     }
 
+    private static void AssertCabRestored(Host host)
+    {
+        Assert.Equal(0.3f, host.Player.playerCamera.nearClipPlane);
+        Assert.True(host.Player.emodel.visible);
+        Assert.All(Renderers(host).Where(r => r.name.StartsWith("ri_seat_")), r => Assert.True(r.enabled));
+    }
+
     [Fact]
     public void CabCameraZoomedFullyInMovesToTheEyeAndZoomingOutRestores()
     {
@@ -183,9 +190,7 @@ public class TruckRuntimeTests
             Assert.Equal(new Vector3(0f, 0f, 0.02f), host.Player.vp_FPCamera.DrivingOffset);
 
             host.Act("zoom 1");
-            Assert.Equal(0.3f, host.Player.playerCamera.nearClipPlane);
-            Assert.True(host.Player.emodel.visible);
-            Assert.All(Renderers(host).Where(r => r.name.StartsWith("ri_seat_")), r => Assert.True(r.enabled));
+            AssertCabRestored(host);
         }
         finally
         {
@@ -202,9 +207,7 @@ public class TruckRuntimeTests
             host.Act("seat");
             host.Act("zoom 0.3");
             host.Act("leave");
-            Assert.Equal(0.3f, host.Player.playerCamera.nearClipPlane);
-            Assert.True(host.Player.emodel.visible);
-            Assert.All(Renderers(host).Where(r => r.name.StartsWith("ri_seat_")), r => Assert.True(r.enabled));
+            AssertCabRestored(host);
         }
         finally
         {
