@@ -159,7 +159,6 @@ namespace UnityEngine
     {
         public float radius = 0.5f;
         public float suspensionDistance = 0.3f;
-        public float steerAngle;
         public WheelFrictionCurve forwardFriction = new WheelFrictionCurve { stiffness = 1f };
         public WheelFrictionCurve sidewaysFriction = new WheelFrictionCurve { stiffness = 1f };
         public float SubstepSpeedThreshold { get; private set; }
