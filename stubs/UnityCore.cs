@@ -235,8 +235,16 @@ namespace UnityEngine
             }
         }
 
-        // Unity finds the message on the class or any base, whatever its access.
+        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+
+        // Unity finds the message on the class or any base, whatever its access; looked up once a type.
         private static MethodInfo Find(Type type, string message)
+        {
+            if (!messages.TryGetValue((type, message), out MethodInfo found)) messages[(type, message)] = found = Search(type, message);
+            return found;
+        }
+
+        private static MethodInfo Search(Type type, string message)
         {
             for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
