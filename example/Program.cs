@@ -92,6 +92,8 @@ public sealed class Host : IDisposable
         {
             Player.bag.AddItem(new ItemStack(ItemClass.GetItem(item), 20));
         }
+        // A host runs frames from the spawn, so the mod binds the truck before a player can act.
+        PlayerLoop.Run(PlayerLoop.FrameSeconds);
     }
 
     public static EntitySELREFENWorkmaster SpawnTruck(World world, string truckClass = TruckClass, int entityId = 0)

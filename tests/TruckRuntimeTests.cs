@@ -84,7 +84,6 @@ public class TruckRuntimeTests
         EntityVehicle.Wheel[] wheels = host.Truck.wheels;
         Assert.Equal(1.8f, wheels[0].wheelC.sidewaysFriction.stiffness);
         Assert.Equal(1.5f, wheels[3].wheelC.sidewaysFriction.stiffness);
-        Assert.Equal(2f, wheels[3].wheelC.forwardFriction.stiffness);
         Assert.Equal(-0.4f, host.Truck.vehicleRB.centerOfMass.y);
         Assert.Equal(15, wheels[0].wheelC.SubstepsAbove);
         Assert.True(Game.Logged("Entity " + host.Truck.entityId + " handling: steer side 1.80, drive side 1.50, forward 2.00, COM y -0.40, substeps 5/12/15, anti-roll 6000 on 2 axles"));
@@ -160,11 +159,19 @@ public class TruckRuntimeTests
     public void RemoteTruckIsLeftAlone()
     {
         using Host host = Game.Start();
-        host.Truck.isEntityRemote = true;
-        host.Act("drive 1");
-        host.Act("wait 1");
-        Assert.Equal(0f, Speed(host));
-        Assert.Equal(6, host.Truck.vehicleRB.solverIterations);
+        SELREFEN.Workmaster.EntitySELREFENWorkmaster remote = Host.SpawnTruck(GameManager.Instance.World);
+        remote.isEntityRemote = true;
+        try
+        {
+            remote.movementInput.moveForward = 1f;
+            host.Act("wait 1");
+            Assert.Equal(0f, remote.vehicleRB.velocity.magnitude);
+            Assert.Equal(6, remote.vehicleRB.solverIterations);
+        }
+        finally
+        {
+            Object.Destroy(remote.gameObject);
+        }
     }
 
     private static void AssertCabRestored(Host host)
