@@ -13,7 +13,6 @@ public class LiveryTests
     public void KitFromAnAddOnBundleRepaintsTheNonLampSlots()
     {
         using Host host = Game.Start();
-        host.Act("wait 0.1");
         Material[] before = Materials(host, "Body");
         host.Act("livery red");
         Material[] body = Materials(host, "Body");
@@ -31,7 +30,6 @@ public class LiveryTests
     public void GlossGoesOnPaintOnlyClampedAndAnEmptyIdRestoresTheOriginals()
     {
         using Host host = Game.Start();
-        host.Act("wait 0.1");
         Material[] before = Materials(host, "Body");
         host.Act("livery red 1.7");
         Assert.Equal(1f, Materials(host, "Body")[0].GetFloat("_Glossiness"));
