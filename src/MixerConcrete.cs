@@ -49,6 +49,7 @@ namespace SELREFEN.Workmaster
 
         sealed class MixState
         {
+            internal EntitySELREFENWorkmaster Truck;
             internal float NextBatch;   // the Time.time when the drum's next pass is allowed
             internal float LastPass;    // when the budget was last topped up
             internal float OnSince = -1f;
@@ -370,9 +371,9 @@ namespace SELREFEN.Workmaster
                     continue;
                 }
                 MixState state;
-                if (!mixing.TryGetValue(truck.entityId, out state))
+                if (!mixing.TryGetValue(truck.entityId, out state) || state.Truck != truck)
                 {
-                    state = new MixState();
+                    state = new MixState { Truck = truck };
                     mixing[truck.entityId] = state;
                 }
                 // Switching off ends the run: counters, budget and waiting reason are reset. The

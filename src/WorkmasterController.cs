@@ -614,6 +614,7 @@ namespace SELREFEN.Workmaster
 
         private sealed class LampSet
         {
+            internal EntitySELREFENWorkmaster Truck;
             internal bool LastReversing;
             internal Light RedGlow;            // glow behind the red lamp row
             internal Light ReverseFlood;       // white rear-facing flood for reversing
@@ -741,11 +742,11 @@ namespace SELREFEN.Workmaster
         private WorkmasterController.LampSet ResolveLamps(EntitySELREFENWorkmaster truck)
         {
             LampSet found;
-            if (lamps.TryGetValue(truck.entityId, out found))
+            if (lamps.TryGetValue(truck.entityId, out found) && found.Truck == truck)
             {
                 return found;
             }
-            LampSet set = new LampSet();
+            LampSet set = new LampSet { Truck = truck };
             // One runtime-material clone per source material, shared by every renderer
             // and slot that carries it.
             Dictionary<Material, Material> bound = new Dictionary<Material, Material>();

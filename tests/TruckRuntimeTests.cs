@@ -78,6 +78,34 @@ public class TruckRuntimeTests
     }
 
     [Fact]
+    public void ATruckReloadedUnderTheSameIdLightsItsOwnLampsAndSpinsUpBeforeMixing()
+    {
+        int id;
+        using (Host first = Game.Start())
+        {
+            id = first.Truck.entityId;
+            first.Act("choose 1");
+            first.Act("wait 7");
+        }
+        PlayerLoop.Run(60f);
+        SELREFEN.Workmaster.EntitySELREFENWorkmaster back = Host.SpawnTruck(GameManager.Instance.World, Host.TruckClass, id);
+        try
+        {
+            back.IsHeadlightOn = true;
+            back.MixerOn = true;
+            foreach (string item in new[] { "cement", "gravel", "water" }) back.bag.AddItem(new ItemStack(ItemClass.GetItem(item), 8));
+            PlayerLoop.Run(1f);
+            Assert.Equal(0.95f, back.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials)
+                .First(m => m.name == "BW_WM_LampWhite").GetColor("_EmissionColor").r, 3);
+            Assert.Equal(0, back.bag.GetItemCount(ItemClass.GetItem("concreteMix")));
+        }
+        finally
+        {
+            Object.Destroy(back.gameObject);
+        }
+    }
+
+    [Fact]
     public void HandlingPropertiesApplyAtPostInitAndSteeringFollowsSpeed()
     {
         using Host host = Game.Start();
