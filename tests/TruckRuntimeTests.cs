@@ -7,8 +7,9 @@ public class TruckRuntimeTests
     private static Renderer[] Renderers(Host host) => host.Truck.GetComponentsInChildren<Renderer>(true);
     private static Transform Part(Host host, string name) => host.Truck.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
     private static Light Light(Host host, string name) => host.Truck.GetComponentsInChildren<Light>(true).First(l => l.name == name);
-    private static float Glow(Host host, string material) =>
-        Renderers(host).SelectMany(r => r.sharedMaterials).First(m => m.name == material).GetColor("_EmissionColor").r;
+    private static float Glow(Host host, string material) => Glow(host.Truck, material);
+    private static float Glow(Component truck, string material) =>
+        truck.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials).First(m => m.name == material).GetColor("_EmissionColor").r;
     // A needle's sweep in degrees, about the dash's forward (its z axis).
     private static float Needle(Host host, string name)
     {
@@ -95,8 +96,7 @@ public class TruckRuntimeTests
             back.MixerOn = true;
             foreach (string item in new[] { "cement", "gravel", "water" }) back.bag.AddItem(new ItemStack(ItemClass.GetItem(item), 8));
             PlayerLoop.Run(1f);
-            Assert.Equal(0.95f, back.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials)
-                .First(m => m.name == "BW_WM_LampWhite").GetColor("_EmissionColor").r, 3);
+            Assert.Equal(0.95f, Glow(back, "BW_WM_LampWhite"), 3);
             Assert.Equal(0, back.bag.GetItemCount(ItemClass.GetItem("concreteMix")));
         }
         finally
