@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace SELREFEN.Workmaster
 {

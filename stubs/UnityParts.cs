@@ -202,8 +202,3 @@ namespace UnityEngine
         public string[] GetAllAssetNames() => assets.Keys.ToArray();
     }
 }
-
-namespace UnityEngine.Rendering
-{
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-}
