@@ -183,8 +183,8 @@ namespace SELREFEN.Workmaster
                                 ins.Add(i.count + " " + NameOf(i.itemValue.type));
                             }
                             parts.Add(r.count + " " + NameOf(r.itemValueType) + " from " + string.Join(" + ", ins.ToArray())
-                                + " every " + (Mathf.Max(1f, r.craftingTime) / spec.Speed).ToString("0.##")
-                                + " s (the game's " + Mathf.Max(1f, r.craftingTime).ToString("0.#") + " s, x"
+                                + " every " + (Mathf.Max(MinBatchSeconds, r.craftingTime) / spec.Speed).ToString("0.##")
+                                + " s (the game's " + Mathf.Max(MinBatchSeconds, r.craftingTime).ToString("0.#") + " s, x"
                                 + spec.Speed.ToString("0.##") + ")");
                         }
                         spec.RecipesText = parts.Count == 0
@@ -408,13 +408,13 @@ namespace SELREFEN.Workmaster
                     continue;   // not time for the next pass yet
                 }
                 // Budget is mixing time earned, in game craft seconds. Passes come every
-                // SpinUpSeconds, so each adds about 3 × Speed. With craftingTime 10 and Speed 1 it
+                // PassSeconds, so each adds about 3 × Speed. With craftingTime 10 and Speed 1 it
                 // reads 3, 6, 9, 12: the batch runs on the fourth pass and 2 s carry over.
                 state.Budget += (now - state.LastPass) * spec.Speed;
                 state.LastPass = now;
-                // The next pass is always SpinUpSeconds away, whatever this pass mixes. Speed
+                // The next pass is always PassSeconds away, whatever this pass mixes. Speed
                 // changes only how much budget each pass brings.
-                state.NextBatch = now + SpinUpSeconds;
+                state.NextBatch = now + PassSeconds;
                 MixPass(truck, spec, state);
             }
         }
@@ -522,7 +522,7 @@ namespace SELREFEN.Workmaster
                         continue;   // other recipes wait for another mode
                     }
                     // Recipes under 1 s still cost 1 s, which caps how many batches a budget buys.
-                    float charge = Mathf.Max(1f, recipe.craftingTime);
+                    float charge = Mathf.Max(MinBatchSeconds, recipe.craftingTime);
                     if (st.Budget < charge)
                     {
                         return -1f;   // save up for the whole batch

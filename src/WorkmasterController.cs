@@ -94,7 +94,7 @@ namespace SELREFEN.Workmaster
 
         internal static string ModeName(byte mode)
         {
-            return mode == 1 ? "asphalt" : "concrete";
+            return mode == EntitySELREFENWorkmaster.ModeAsphalt ? "asphalt" : "concrete";
         }
 
         internal static void SetMixer(EntitySELREFENWorkmaster truck, bool on, byte mode, string from)
