@@ -352,7 +352,7 @@ namespace SELREFEN.Workmaster
             // Runs before the server check, so refused items are also handed back on clients. Each
             // stack goes to this machine's primary player.
             GiveBack();
-            ConnectionManager cm = SingletonMonoBehaviour<ConnectionManager>.Instance;
+            ConnectionManager cm = ConnectionManager.Instance;
             if (off || (cm != null && !cm.IsServer))
             {
                 return;   // mixing runs on the server only

@@ -324,7 +324,7 @@ namespace SELREFEN.Workmaster
 
         // The truck's own seat meshes block the cab camera, so they are hidden while it is live.
         private static readonly string[] DriverSeatHiddenInCab = { "ri_seat_back_L", "ri_seat_headrest_L", "ri_seat_seal_L" };
-        private static readonly List<UnityEngine.Renderer> hiddenSeatRenderers = new List<UnityEngine.Renderer>();
+        private static readonly List<Renderer> hiddenSeatRenderers = new List<Renderer>();
         private static int hiddenSeatEntity = -1;
 
         private static void HideDriverSeat(EntitySELREFENWorkmaster truck)
@@ -335,7 +335,7 @@ namespace SELREFEN.Workmaster
             {
                 ShowDriverSeat();
                 hiddenSeatEntity = truck.entityId;
-                foreach (UnityEngine.Renderer renderer in truck.GetComponentsInChildren<UnityEngine.Renderer>(true))
+                foreach (Renderer renderer in truck.GetComponentsInChildren<Renderer>(true))
                 {
                     if (Array.IndexOf(DriverSeatHiddenInCab, renderer.gameObject.name) >= 0)
                     {
@@ -345,7 +345,7 @@ namespace SELREFEN.Workmaster
             }
             for (int i = 0; i < hiddenSeatRenderers.Count; i++)
             {
-                UnityEngine.Renderer renderer = hiddenSeatRenderers[i];
+                Renderer renderer = hiddenSeatRenderers[i];
                 // Renderers destroyed with their truck compare as null in Unity and are skipped.
                 if (renderer != null && renderer.enabled) renderer.enabled = false;
             }
@@ -397,7 +397,7 @@ namespace SELREFEN.Workmaster
                     else Restore(player);
                 }
                 if (!cabActive) return;
-                UnityEngine.Transform headBone = player.emodel != null ? player.emodel.GetHeadTransform() : null;
+                Transform headBone = player.emodel != null ? player.emodel.GetHeadTransform() : null;
                 if (headBone == null) return;
                 HideBody(player);
                 HideDriverSeat(truck);

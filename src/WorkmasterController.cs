@@ -739,7 +739,7 @@ namespace SELREFEN.Workmaster
             Debug.Log("[SELREFEN Workmaster] Gauges bound for entity " + truck.entityId + ": " + bound + "/" + NeedleNames.Length + " needles");
         }
 
-        private WorkmasterController.LampSet ResolveLamps(EntitySELREFENWorkmaster truck)
+        private LampSet ResolveLamps(EntitySELREFENWorkmaster truck)
         {
             LampSet found;
             if (lamps.TryGetValue(truck.entityId, out found) && found.Truck == truck)
