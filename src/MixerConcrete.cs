@@ -62,7 +62,7 @@ namespace SELREFEN.Workmaster
 
         internal static void Register(EntitySELREFENWorkmaster truck)
         {
-            // ...and only what has a concrete drum.
+            // Only trucks with a concrete drum are registered.
             if (truck != null && !trucks.Contains(truck) && SpecOf(truck) != null)
             {
                 trucks.Add(truck);

@@ -286,12 +286,12 @@ namespace SELREFEN.Workmaster
                 return null;
             }
             SpeedSteer curve = new SpeedSteer { Mph = mphs.ToArray(), Deg = degs.ToArray(), Base = truck.vehicle.steerAngleMax };
-            List<string> parts2 = new List<string>();
+            List<string> points = new List<string>();
             for (int i = 0; i < curve.Mph.Length; i++)
             {
-                parts2.Add(Mathf.Min(curve.Base, curve.Deg[i]).ToString("0.#", inv) + " deg at " + curve.Mph[i].ToString("0", inv) + " mph");
+                points.Add(Mathf.Min(curve.Base, curve.Deg[i]).ToString("0.#", inv) + " deg at " + curve.Mph[i].ToString("0", inv) + " mph");
             }
-            Debug.Log("[SELREFEN Workmaster] Steering by speed on truck " + truck.entityId + ": " + string.Join(", ", parts2.ToArray())
+            Debug.Log("[SELREFEN Workmaster] Steering by speed on truck " + truck.entityId + ": " + string.Join(", ", points.ToArray())
                 + " and beyond (the block's own most " + curve.Base.ToString("0.#", inv) + " deg).");
             return curve;
         }

@@ -245,14 +245,14 @@ namespace SELREFEN.Workmaster
 
         private static void LoadBundles()
         {
-            string base_bundle = string.IsNullOrEmpty(ModPath) ? null : Path.Combine(Path.Combine(ModPath, "Resources"), BundleFile);
-            if (base_bundle == null || !File.Exists(base_bundle))
+            string baseBundle = string.IsNullOrEmpty(ModPath) ? null : Path.Combine(Path.Combine(ModPath, "Resources"), BundleFile);
+            if (baseBundle == null || !File.Exists(baseBundle))
             {
-                Debug.LogWarning("[SELREFEN Workmaster] Liveries bundle missing at " + (base_bundle == null ? "(no mod path)" : base_bundle) + "; livery kits will show the Commandery look.");
+                Debug.LogWarning("[SELREFEN Workmaster] Liveries bundle missing at " + (baseBundle == null ? "(no mod path)" : baseBundle) + "; livery kits will show the Commandery look.");
             }
             else
             {
-                AddBundle(base_bundle);
+                AddBundle(baseBundle);
             }
             List<Mod> loaded = ModManager.GetLoadedMods();
             for (int i = 0; loaded != null && i < loaded.Count; i++)
