@@ -12,16 +12,18 @@ internal static class Game
 {
     internal static readonly string ModFolder = Host.FindModFolder();
 
+    internal static void Boot() => Host.Boot(ModFolder, new[] { Path.Combine(ModFolder, "example", "AddOnLivery") });
+
     internal static Host Start(string truckClass = Host.TruckClass)
     {
-        Host.Boot(ModFolder, new[] { Path.Combine(ModFolder, "example", "AddOnLivery") });
+        Boot();
         return new Host(TextWriter.Null, truckClass);
     }
 
     // Another truck class: the truck's own vehicle properties with some changed.
     internal static string Class(string name, params (string key, string value)[] changes)
     {
-        Start().Dispose();
+        Boot();
         EntityClass.Add(name, typeof(EntitySELREFENWorkmaster));
         DynamicProperties props = new DynamicProperties();
         foreach (var pair in Vehicle.PropertiesByName[Host.TruckClass].Values) props.Values[pair.Key] = pair.Value;

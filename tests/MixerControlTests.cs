@@ -149,7 +149,7 @@ public class MixerControlTests
     [Fact]
     public void ClientStartTravelsToTheServerWhichBroadcastsTheState()
     {
-        Game.Start().Dispose();
+        Game.Boot();
         using Peers peers = new Peers();
         peers.Current(peers.Client);
         WorkmasterController.SetMixer(peers.ClientTruck, true, EntitySELREFENWorkmaster.ModeAsphalt, "the test");
@@ -162,7 +162,7 @@ public class MixerControlTests
     [Fact]
     public void RedundantRequestGetsTheCurrentStateBackAndEachSideIgnoresTheOtherOp()
     {
-        Game.Start().Dispose();
+        Game.Boot();
         using Peers peers = new Peers();
         peers.ServerTruck.MixerOn = true;
         peers.Current(peers.Client);

@@ -23,7 +23,7 @@ public class TruckRuntimeTests
     [InlineData("-1", -1f)]
     public void DrumTurnsAtItsRpmInItsDirectionAndStopsInFourAndAHalfSeconds(string sign, float expected)
     {
-        using Host host = new Host(System.IO.TextWriter.Null, Game.Class("vehicleDrumSign" + sign, ("selrefenMixerMixSign", sign)));
+        using Host host = Game.Start(Game.Class("vehicleDrumSign" + sign, ("selrefenMixerMixSign", sign)));
         Transform drum = Part(host, "wm_mixer_drum");
         host.Act("choose 1");
         host.Act("wait 3.5");
@@ -125,7 +125,7 @@ public class TruckRuntimeTests
     public void OddSteeringTextAndUnparsedPropertyAreLeftOut()
     {
         string odd = Game.Class("vehicleOddHandling", ("selrefenWmSteerAtSpeed", "0:35,20:40,10:8"), ("selrefenWmCenterOfMassY", "low"));
-        using Host host = new Host(System.IO.TextWriter.Null, odd);
+        using Host host = Game.Start(odd);
         host.Truck.vehicleRB.velocity = host.Truck.transform.forward * 9f;
         host.Act("wait 0.02");
         Assert.Equal(35f, host.Truck.vehicle.steerAngleMax);
